@@ -1,0 +1,112 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+namespace AlsaVik.Tests
+{
+    // A CA and a leaf that it issued, made with openssl and put into Mono's CurrentUser My store
+    // with certmgr: the leaf with its private key, the CA without one. All is removed afterwards.
+    public class TestCertificates : IDisposable
+    {
+        public readonly X509Certificate2 Ca, Leaf;
+        private readonly string dir = Path.Combine(HelperProcess.ConfigHome, "work");
+
+        public TestCertificates()
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "leaf.ext"), "basicConstraints=CA:FALSE\nsubjectKeyIdentifier=hash\n" +
+                "authorityKeyIdentifier=keyid\nkeyUsage=digitalSignature,nonRepudiation\nextendedKeyUsage=clientAuth,emailProtection\n");
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 2 -subj /CN=AlsaVikTestCA");
+            Run("openssl", "req -new -newkey rsa:2048 -nodes -keyout leaf.key -out leaf.csr -subj /CN=AlsaVikTestLeaf");
+            Run("openssl", "x509 -req -in leaf.csr -CA ca.pem -CAkey ca.key -days 2 -extfile leaf.ext -out leaf.pem");
+            Run("openssl", "x509 -in ca.pem -outform DER -out ca.cer");
+            Run("openssl", "x509 -in leaf.pem -outform DER -out leaf.cer");
+            Run("openssl", "pkcs12 -export -inkey leaf.key -in leaf.pem -out leaf.pfx -passout pass:test " +
+                "-keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            Run("certmgr", "-add -c My ca.cer");
+            Run("certmgr", "-add -c My leaf.cer");
+            Run("certmgr", "-importKey -c -p test My leaf.pfx");
+            Ca = new X509Certificate2(Path.Combine(dir, "ca.cer"));
+            Leaf = new X509Certificate2(Path.Combine(dir, "leaf.cer"));
+        }
+
+        private void Run(string file, string args)
+        {
+            HelperProcess.Exec(file, args, dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(HelperProcess.ConfigHome, true);
+        }
+    }
+
+    public class CertsTests : IClassFixture<TestCertificates>
+    {
+        private readonly TestCertificates certs;
+
+        public CertsTests(TestCertificates certs)
+        {
+            this.certs = certs;
+        }
+
+        private static IDictionary EntryOf(X509Certificate2 cert, ArrayList entries)
+        {
+            foreach (IDictionary entry in entries)
+                if ((string)entry["thumbprint"] == cert.Thumbprint) return entry;
+            throw new Xunit.Sdk.XunitException(cert.Subject + " is not listed");
+        }
+
+        [Fact]
+        public void ListCertsDescribesEachCertificateWithItsIssuerChain()
+        {
+            var reply = HelperProcess.Ask("{\"cmd\":\"list-certs\"}");
+            Assert.Equal(true, reply["ok"]);
+            var entries = (ArrayList)reply["certificates"];
+
+            var leaf = EntryOf(certs.Leaf, entries);
+            Assert.Equal("CN=AlsaVikTestLeaf", leaf["subject"]);
+            Assert.Equal("CN=AlsaVikTestCA", leaf["issuer"]);
+            Assert.Equal(new object[] { "digitalSignature", "nonRepudiation" }, ((ArrayList)leaf["keyUsage"]).ToArray());
+            Assert.Equal(new object[] { "1.3.6.1.5.5.7.3.2", "1.3.6.1.5.5.7.3.4" }, ((ArrayList)leaf["extendedKeyUsage"]).ToArray());
+            Assert.Equal(false, leaf["isCa"]);
+            Assert.Equal(new object[] { Convert.ToBase64String(certs.Ca.RawData) }, ((ArrayList)leaf["chainDerB64"]).ToArray());
+
+            var ca = EntryOf(certs.Ca, entries);
+            Assert.Equal(true, ca["isCa"]);
+            Assert.Empty((ArrayList)ca["chainDerB64"]);
+        }
+
+        private static string SignRequest(string thumbprint, byte[] digest, string alg)
+        {
+            return "{\"cmd\":\"sign-hash\",\"thumbprint\":\"" + thumbprint + "\",\"digestB64\":\"" +
+                Convert.ToBase64String(digest) + "\",\"alg\":\"" + alg + "\"}";
+        }
+
+        [Fact]
+        public void SignHashSignsWithTheStoredKeyAndReportsEachError()
+        {
+            byte[] digest = SHA256.Create().ComputeHash(new byte[] { 1, 2, 3 });
+            var replies = HelperProcess.Run("",
+                SignRequest(certs.Leaf.Thumbprint, digest, "RSA-PKCS1-SHA256"),
+                SignRequest("ABC", digest, "RSA-PKCS1-SHA256"),
+                SignRequest(certs.Leaf.Thumbprint, digest, "RSA-PSS-SHA256"),
+                SignRequest(certs.Leaf.Thumbprint, new byte[20], "RSA-PKCS1-SHA256"),
+                SignRequest(new string('0', 40), digest, "RSA-PKCS1-SHA256"),
+                SignRequest(certs.Ca.Thumbprint, digest, "RSA-PKCS1-SHA256"));
+
+            Assert.Equal(true, replies[0]["ok"]);
+            byte[] signature = Convert.FromBase64String((string)replies[0]["signatureB64"]);
+            Assert.True(certs.Leaf.GetRSAPublicKey().VerifyHash(digest, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+
+            Assert.Equal("invalid", replies[1]["code"]);
+            Assert.Equal("invalid", replies[2]["code"]);
+            Assert.Equal("invalid", replies[3]["code"]);
+            Assert.Equal("not-found", replies[4]["code"]);
+            Assert.Equal("no-key", replies[5]["code"]);
+        }
+    }
+}
