@@ -14,13 +14,35 @@ namespace AlsaVik.Tests
         public readonly X509Certificate2 Ca, Leaf;
         private readonly string dir = Path.Combine(HelperProcess.ConfigHome, "work");
 
+        // The leaf's key is fixed: when a private exponent is shorter than the modulus, Mono hands it
+        // to its TLS library with a leading zero byte, which that library refuses, and the stored
+        // certificate then has no private key. Some keys that openssl makes are such keys.
+        private const string LeafKey =
+            "-----BEGIN PRIVATE KEY-----\n" +
+            "MIICeQIBADANBgkqhkiG9w0BAQEFAASCAmMwggJfAgEAAoGBANinfivosTglLE1b\n" +
+            "ycuRIrtrnP9fTg1eXRNrNx8ubPiIsahmxsOmij8XndAfajyJBjkeE3nLcWDF1dII\n" +
+            "YI59QNu34IHFzZFtKTEnDgeRu1S3QgrQjjOU80W3Tz4+ITssRPPee4+/VEVqs3Dd\n" +
+            "KHoLFEue7Ij12KYgKde7nacsnS25AgMBAAECgYEAmeBkYaVUcW8dhxghPB8qDvmA\n" +
+            "uXQkSKRz8P3eWZwss1zK6bONipp3aBZK9O3LE5GyxNCSvpd7QGNi2Vkv0yQs8lIf\n" +
+            "UM393ctyllNm+SNPuHAIR+YTcWWQzydQp128KLgCgzJi5Lguj+scpyimenTs3pAL\n" +
+            "z8mqANKI/rFhHG0VX/ECQQD4ru9sn6+zHMdUkmp1wPU4mHDqlPywXIQUuIrBrp53\n" +
+            "mxhtlinasnUhmDhk9In54rHE4KQC+OwXFT/INyWjOnt9AkEA3wdRJXXz2M/3U7oY\n" +
+            "Gws4aK/Q+4fo+4LQyrufhnAfrAQ6o00pmSJxWuJUOE7ZCB4E2eVaPwfzHuCRzMgi\n" +
+            "Y4U37QJBAMvAiOq2634VVjw0uoVAU6rLO7j32RGmu5E+onGOYMgeiyU+o4xMKywb\n" +
+            "TBlrQqE62+wzIi5NRSKkhl3E0VGr2QECQQDEhZoHPExGO9pfuJcNHXHzLRkkyrmN\n" +
+            "BdQdD/6dY6dE1+UjiBajjSn9P3metDuhX3I+3k4LRGICTzeqDp/eucBxAkEAk4nW\n" +
+            "HK63+fPgC4vzLxI2xfWZWBd/+//iRIAbVxvrYs2T/56XHLSAoOgWb1qZUcgrHpKL\n" +
+            "nu0FCgqtC9qBRV8oqA==\n" +
+            "-----END PRIVATE KEY-----\n";
+
         public TestCertificates()
         {
             Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "leaf.key"), LeafKey);
             File.WriteAllText(Path.Combine(dir, "leaf.ext"), "basicConstraints=CA:FALSE\nsubjectKeyIdentifier=hash\n" +
                 "authorityKeyIdentifier=keyid\nkeyUsage=digitalSignature,nonRepudiation\nextendedKeyUsage=clientAuth,emailProtection\n");
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 2 -subj /CN=AlsaVikTestCA");
-            Run("openssl", "req -new -newkey rsa:2048 -nodes -keyout leaf.key -out leaf.csr -subj /CN=AlsaVikTestLeaf");
+            Run("openssl", "req -new -key leaf.key -out leaf.csr -subj /CN=AlsaVikTestLeaf");
             Run("openssl", "x509 -req -in leaf.csr -CA ca.pem -CAkey ca.key -days 2 -extfile leaf.ext -out leaf.pem");
             Run("openssl", "x509 -in ca.pem -outform DER -out ca.cer");
             Run("openssl", "x509 -in leaf.pem -outform DER -out leaf.cer");
