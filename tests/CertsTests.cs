@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -129,6 +130,36 @@ namespace AlsaVik.Tests
             Assert.Equal("invalid", replies[3]["code"]);
             Assert.Equal("not-found", replies[4]["code"]);
             Assert.Equal("no-key", replies[5]["code"]);
+        }
+    }
+
+    public class SigningRulesTests
+    {
+        [Fact]
+        public void EcdsaToDerPadsHighBitsAndDropsLeadingZeros()
+        {
+            Assert.Equal(new byte[] { 0x30, 0x0B, 0x02, 0x03, 0x00, 0x9F, 0xAB, 0x02, 0x04, 0x7F, 0x00, 0x00, 0x01 },
+                Certs.EcdsaToDer(new byte[] { 0x00, 0x00, 0x9F, 0xAB, 0x7F, 0x00, 0x00, 0x01 }));
+            // A P-521 signature needs the long form of the SEQUENCE length.
+            byte[] p521 = Certs.EcdsaToDer(Enumerable.Repeat((byte)0xFF, 132).ToArray());
+            Assert.Equal(new byte[] { 0x30, 0x81, 138, 0x02, 67, 0x00, 0xFF }, p521.Take(7).ToArray());
+            Assert.Equal(141, p521.Length);
+        }
+
+        private static HelperError Classify(Exception e)
+        {
+            return (HelperError)Private.Call(typeof(Certs), "Classify", e);
+        }
+
+        [Fact]
+        public void ClassifyMapsProviderCodesToErrorCodes()
+        {
+            Assert.Equal("wrong-pin", Classify(new HrException(0x8010006B, null)).Code);
+            Assert.Equal("pin-blocked", Classify(new HrException(0x8010006C, null)).Code);
+            Assert.Equal("cancelled", Classify(new HrException(0x800704C7, null)).Code);
+            var other = Classify(new InvalidOperationException("outer", new CryptographicException("The provider said no.")));
+            Assert.Equal("failed", other.Code);
+            Assert.Equal("The provider said no.", other.Message);
         }
     }
 }
