@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace AlsaVik.Tests
@@ -24,13 +23,7 @@ namespace AlsaVik.Tests
 
         private static bool Encrypted(string extension, byte[] head)
         {
-            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + extension);
-            try
-            {
-                File.WriteAllBytes(path, head);
-                return Office.IsEncryptedOoxml(path);
-            }
-            finally { File.Delete(path); }
+            return Private.OnFile(extension, head, Office.IsEncryptedOoxml);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 
 namespace AlsaVik.Tests
@@ -9,6 +10,19 @@ namespace AlsaVik.Tests
         public static object Call(Type type, string name, params object[] args)
         {
             return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        }
+
+        // Writes the bytes to a temporary file with the given extension, runs the rule on its path
+        // and deletes the file.
+        public static T OnFile<T>(string extension, byte[] data, Func<string, T> rule)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + extension);
+            try
+            {
+                File.WriteAllBytes(path, data);
+                return rule(path);
+            }
+            finally { File.Delete(path); }
         }
     }
 

@@ -11,13 +11,7 @@ namespace AlsaVik.Tests
 
         private static string HeifKind(byte[] head)
         {
-            string path = Path.GetTempFileName();
-            try
-            {
-                File.WriteAllBytes(path, head);
-                return (string)Private.Call(typeof(Wic), "HeifKind", path);
-            }
-            finally { File.Delete(path); }
+            return Private.OnFile(".heic", head, path => (string)Private.Call(typeof(Wic), "HeifKind", path));
         }
 
         private static byte[] Ftyp(params string[] brands)
