@@ -372,7 +372,9 @@ namespace AlsaVik
             try
             {
                 Type factoryType = Type.GetTypeFromCLSID(CLSID_WICImagingFactory, false);
-                if (factoryType == null) return null;
+                // Mono hands back a type for any CLSID, and a failed COM activation there aborts
+                // the whole process instead of throwing, so under Mono the probe cannot tell.
+                if (factoryType == null || Type.GetType("Mono.Runtime") != null) return null;
 
                 factory = Activator.CreateInstance(factoryType);
                 IWICImagingFactoryLookup lookup = (IWICImagingFactoryLookup)factory;
