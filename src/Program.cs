@@ -132,8 +132,8 @@ namespace AlsaVik {
         public static string CheckPath(string p, bool mustExist) {
             if (string.IsNullOrEmpty(p) || p.Length > 4000 || p.IndexOf('\0') >= 0)
                 throw new HelperError("Invalid path", "invalid");
-            // No extended-length or device forms.
-            if (p.StartsWith(@"\\?\") || p.StartsWith(@"\\.\")) throw new HelperError("Invalid path", "invalid");
+            // No extended-length or device forms, written with backslashes or forward slashes.
+            if (p.Replace('/', '\\').StartsWith(@"\\?\") || p.Replace('/', '\\').StartsWith(@"\\.\")) throw new HelperError("Invalid path", "invalid");
             if (!Path.IsPathRooted(p)) throw new HelperError("Invalid path", "invalid");
             string full = Path.GetFullPath(p);
             // Trailing backslashes are dropped on both sides so "C:\dir\" matches "C:\dir". Any
