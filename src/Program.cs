@@ -133,7 +133,8 @@ namespace AlsaVik {
             if (string.IsNullOrEmpty(p) || p.Length > 4000 || p.IndexOf('\0') >= 0)
                 throw new HelperError("Invalid path", "invalid");
             // No extended-length or device forms, written with backslashes or forward slashes.
-            if (p.Replace('/', '\\').StartsWith(@"\\?\") || p.Replace('/', '\\').StartsWith(@"\\.\")) throw new HelperError("Invalid path", "invalid");
+            string backslashed = p.Replace('/', '\\');
+            if (backslashed.StartsWith(@"\\?\") || backslashed.StartsWith(@"\\.\")) throw new HelperError("Invalid path", "invalid");
             if (!Path.IsPathRooted(p)) throw new HelperError("Invalid path", "invalid");
             string full = Path.GetFullPath(p);
             // Trailing backslashes are dropped on both sides so "C:\dir\" matches "C:\dir". Any
@@ -141,7 +142,7 @@ namespace AlsaVik {
             // comparison, so dot segments are rejected.
             string trimmed = full.TrimEnd('\\');
             // Reject relative-style inputs that only became absolute through GetFullPath.
-            if (!string.Equals(trimmed, p.Replace('/', '\\').TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(trimmed, backslashed.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 throw new HelperError("Invalid path", "invalid");
             if (mustExist && !File.Exists(full)) throw new HelperError("File not found", "not-found");
             return full;
