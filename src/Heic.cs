@@ -377,7 +377,7 @@ namespace AlsaVik
                 if (factoryType == null || Type.GetType("Mono.Runtime") != null) return null;
 
                 factory = Activator.CreateInstance(factoryType);
-                IWICImagingFactoryLookup lookup = (IWICImagingFactoryLookup)factory;
+                IWICImagingFactory lookup = (IWICImagingFactory)factory;
                 Guid id = clsid;
                 IntPtr info;
                 int hr = lookup.CreateComponentInfo(ref id, out info);
