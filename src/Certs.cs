@@ -93,7 +93,7 @@ namespace AlsaVik
         {
             string provider;
             uint provType;
-            bool hasKsp = ProviderOf(c, out provider, out provType);
+            bool hasKeyProvider = ProviderOf(c, out provider, out provType);
 
             List<object> usages = new List<object>();
             List<object> eku = new List<object>();
@@ -128,14 +128,14 @@ namespace AlsaVik
                 { "serialHex", c.SerialNumber.ToUpperInvariant() },
                 { "notBefore", c.NotBefore.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") },
                 { "notAfter", c.NotAfter.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") },
-                { "hasPrivateKey", hasKsp && c.HasPrivateKey },
+                { "hasPrivateKey", hasKeyProvider && c.HasPrivateKey },
                 { "keyUsage", usages },
                 { "extendedKeyUsage", eku },
                 { "keyAlgorithm", keyAlg },
                 { "isCa", ca },
                 { "provider", provider ?? "" },
-                { "providerType", hasKsp ? (provType == 0 ? "cng" : "csp") : "" },
-                { "isHardware", hasKsp && !String.IsNullOrEmpty(provider) && !SoftwareProviders.Contains(provider) },
+                { "providerType", hasKeyProvider ? (provType == 0 ? "cng" : "csp") : "" },
+                { "isHardware", hasKeyProvider && !String.IsNullOrEmpty(provider) && !SoftwareProviders.Contains(provider) },
                 { "friendlyName", c.FriendlyName ?? "" },
                 { "certDerB64", Convert.ToBase64String(c.RawData) },
                 { "chainDerB64", chain },
@@ -329,7 +329,7 @@ namespace AlsaVik
         public static Dictionary<string, object> SignHash(Dictionary<string, object> req)
         {
             string thumb = Program.Str(req, "thumbprint");
-            string dataB64 = Program.Str(req, "digestB64");
+            string digestB64 = Program.Str(req, "digestB64");
             string alg = Program.Str(req, "alg");
 
             // 40 hex characters is the length of a SHA-1 thumbprint as the store reports it.
@@ -339,7 +339,7 @@ namespace AlsaVik
                 throw new HelperError("Unsupported signature algorithm", "invalid");
 
             byte[] digest;
-            try { digest = Convert.FromBase64String(dataB64 ?? ""); }
+            try { digest = Convert.FromBase64String(digestB64 ?? ""); }
             catch (FormatException) { throw new HelperError("Invalid digest", "invalid"); }
             // Only a ready-made SHA-256 digest is signed; the helper never hashes data itself.
             if (digest.Length != 32)
@@ -475,12 +475,12 @@ namespace AlsaVik
                     p.KeyNumber = (int)info.KeyNumber;
                     p.Flags = CspProviderFlags.UseExistingKey |
                         (info.MachineKeyStore ? CspProviderFlags.UseMachineKeyStore : 0);
-                    using (RSACryptoServiceProvider spy = new RSACryptoServiceProvider(p))
+                    using (RSACryptoServiceProvider aesCsp = new RSACryptoServiceProvider(p))
                     {
                         // Without this, disposing the provider would delete the existing key
                         // container it was opened on.
-                        spy.PersistKeyInCsp = true;
-                        return spy.SignHash(digest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                        aesCsp.PersistKeyInCsp = true;
+                        return aesCsp.SignHash(digest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                     }
                 }
             }

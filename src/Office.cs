@@ -293,15 +293,15 @@ namespace AlsaVik
             try
             {
                 var head = new byte[8];
-                int header;
+                int read;
                 using (var fs = File.OpenRead(path))
                 {
-                    header = fs.Read(head, 0, 8);
+                    read = fs.Read(head, 0, 8);
                 }
                 byte[] ole2 = { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 };
                 // A file shorter than 8 bytes cannot carry the header. Read errors are likewise
                 // treated as "not encrypted".
-                if (header < 8)
+                if (read < 8)
                 {
                     return false;
                 }
