@@ -107,7 +107,7 @@ namespace AlsaVik
 
                 X509EnhancedKeyUsageExtension ek = ext as X509EnhancedKeyUsageExtension;
                 if (ek != null)
-                    foreach (System.Security.Cryptography.Oid o in ek.EnhancedKeyUsages) eku.Add(o.Value);
+                    foreach (Oid o in ek.EnhancedKeyUsages) eku.Add(o.Value);
 
                 X509BasicConstraintsExtension bc = ext as X509BasicConstraintsExtension;
                 if (bc != null && bc.CertificateAuthority) ca = true;

@@ -242,8 +242,8 @@ namespace AlsaVik
                 // Collecting and waiting for finalizers releases remaining runtime-callable
                 // wrappers, such as ones created implicitly by dynamic calls. Without it, Office
                 // may keep running after Quit.
-                System.GC.Collect();
-                System.GC.WaitForPendingFinalizers();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 // Marks the work done before disposing the timer, so a callback already queued
                 // returns without killing or exiting.
                 lock (lockObj)
